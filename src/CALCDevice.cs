@@ -86,9 +86,8 @@ namespace CALCAPI{
                     Thread.Sleep(500);
                 }
 
-                // Scanning starts at index 1, so the first port GetPortNames returns is never
-                // tried.
-                for (currentPortIndex = 1;
+                // Every port GetPortNames returns is tried, starting with the first.
+                for (currentPortIndex = 0;
                      currentPortIndex < availablePorts.Length;
                      currentPortIndex++)
                 {
