@@ -1812,7 +1812,7 @@ namespace CALCAPI{
                             _logger.Info("Write: " + curr_out_Command);
                             commandSent = true;
                             start = DateTime.Now;
-                            waiting = 1;
+                            waiting = 0;
                         }
                         catch { }
                     }
