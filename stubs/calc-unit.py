@@ -80,8 +80,8 @@ class Unit:
             self.send("$>ENC" + command[-1] + ".ZERO")
         elif len(parts) == 2 and parts[0] in ("SP1", "SP2"):
             self.send("SAVED" + parts[0][-1])
-        elif command.startswith("CANOPEN:SETNODE:") and self.sensor(parts[2]):
-            self.send(command, self.sensor(parts[2]))
+        elif command.startswith("CANOPEN:SETNODE:") and (name := self.sensor(parts[2])):
+            self.send(command, name)
         else:
             self.send("Command not found")
 
