@@ -130,7 +130,7 @@ def main():
         if select.select([master], [], [], 0.1)[0]:
             try:
                 pending += os.read(master, 4096)
-            except (BlockingIOError, OSError):
+            except OSError:
                 continue
             while b"\n" in pending:
                 line, pending = pending.split(b"\n", 1)

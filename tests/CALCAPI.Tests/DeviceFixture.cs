@@ -72,6 +72,14 @@ namespace CALCAPI.Tests
         public void BackToActiveMode()
         {
             Device.ExitDeviceSetupMode();
+            WaitForActiveMode();
+        }
+
+        /// <summary>
+        /// Waits until the unit is in active mode with nothing left to send.
+        /// </summary>
+        public void WaitForActiveMode()
+        {
             Assert.True(WaitUntil(() => !Device.inSetupMode && !Device.StillSending()));
         }
 

@@ -153,7 +153,7 @@ namespace CALCAPI.Tests
             Assert.True(mFixture.WaitForEvent(ProcessedMessageType.Type_CANOpen_ConfirmBoomtip));
             Assert.True(mFixture.WaitForEvent(ProcessedMessageType.Type_ExitProgramMode));
             Assert.True(DateTime.Now - started >= TimeSpan.FromSeconds(4));
-            Assert.True(DeviceFixture.WaitUntil(() => !mDevice.inSetupMode && !mDevice.StillSending()));
+            mFixture.WaitForActiveMode();
         }
 
         [Fact]
@@ -175,7 +175,7 @@ namespace CALCAPI.Tests
             Assert.True(mFixture.WaitForEvent(ProcessedMessageType.Type_EnterProgramMode, 45));
             Assert.True(DateTime.Now - started >= TimeSpan.FromSeconds(25));
             Assert.True(mFixture.WaitForEvent(ProcessedMessageType.Type_ExitProgramMode, 30));
-            Assert.True(DeviceFixture.WaitUntil(() => !mDevice.inSetupMode && !mDevice.StillSending()));
+            mFixture.WaitForActiveMode();
             Assert.DoesNotContain(mFixture.Events(), e => e.MessageType == ProcessedMessageType.Type_BucketDepth);
         }
 
