@@ -1729,13 +1729,22 @@ namespace CALCAPI{
         /// <summary>
         /// This hides SerialPort.Open rather than overriding it. The receive worker starts only
         /// when the call goes through a CALCDevice reference, and any exception from opening is
-        /// swallowed, so a failed open leaves IsOpen false.
+        /// swallowed, so a failed open leaves IsOpen false. A receive worker that is still ending
+        /// after a Close just before is left to end, and a new one reads the reopened port.
         /// </summary>
         public new void Open()
         {
             try
             {
                 base.Open();
+                if (mDataReceiverWorker.IsBusy)
+                {
+                    mDataReceiverWorker = new BackgroundWorker();
+                    mDataReceiverWorker.WorkerSupportsCancellation = true;
+                    mDataReceiverWorker.WorkerReportsProgress = true;
+                    mDataReceiverWorker.DoWork += new DoWorkEventHandler(bw_ReceiverDoWork);
+                    mDataReceiverWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_ReceiverRunWorkerCompleted);
+                }
                 mDataReceiverWorker.RunWorkerAsync();
             }
             catch { }

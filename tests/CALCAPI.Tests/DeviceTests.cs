@@ -30,6 +30,11 @@ namespace CALCAPI.Tests
         {
             Assert.Contains(ConnectionStatus.Status_Connected, mFixture.Statuses);
             Assert.Equal("/dev/ttyS0", mDevice.GetConnectedPort());
+
+            // Searching again closes the port and opens it at once, while the last receive loop
+            // is still ending.
+            mFixture.Connect();
+            Assert.Equal("/dev/ttyS0", mDevice.GetConnectedPort());
         }
 
         [Fact]
