@@ -639,7 +639,7 @@ namespace CALCAPI{
                 SendATCommand("0d:2200:8:" + settings.WrapsAfterTriggerUp);
                 SendATCommand("0d:2200:9:" + settings.WrapsAfterTriggerDown);
                 // Setting indexes A and B are written in uppercase here, while the read loops send
-                // lowercase. IsResponseToMessage compares these strings to the reply as they are.
+                // lowercase. IsResponseToMessage compares indexes without regard to case.
                 SendATCommand("0d:2200:A:" + settings.XSetPoint);
                 SendATCommand("0d:2200:B:" + settings.Reserved);
                 return;
@@ -1530,21 +1530,20 @@ namespace CALCAPI{
             {
                 string[] responsePieces = response.Split(new char[] { ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 string[] requestPieces = request.Split(':');
-                // A read such as "0d:2240:a:?" matches a six-piece reply whose group and index
-                // strings are equal to the request's. The match is a plain string comparison, so
-                // "a" does not match "00a", nor "1" match "001".
+                // A read such as "0d:2240:a:?" matches a six-piece reply with the same group and
+                // the same hex index, whatever its case and leading zeros, so "a" matches "00a".
                 if (requestPieces.Contains("?") &&
                    requestPieces.Length == 4 &&
                    responsePieces.Length == 6 &&
                    requestPieces[1] == responsePieces[1] &&
-                   requestPieces[2] == responsePieces[3])
+                   string.Equals(requestPieces[2].TrimStart('0'), responsePieces[3].TrimStart('0'), StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
                 else if (requestPieces.Length == 4 &&
                    responsePieces.Length == 5 &&
                    requestPieces[1] == responsePieces[1] &&
-                   requestPieces[2] == responsePieces[3] &&
+                   string.Equals(requestPieces[2].TrimStart('0'), responsePieces[3].TrimStart('0'), StringComparison.OrdinalIgnoreCase) &&
                    responsePieces[4] == "Set")
                 {
                     return true;

@@ -109,9 +109,10 @@ namespace CALCAPI.Tests
         {
             Assert.True(CALCDevice.IsResponseToMessage("0d:2240:a:?", "Index:2240 Sub:a Val:616"));
             Assert.False(CALCDevice.IsResponseToMessage("0d:2240:a:?", "Index:2240 Sub:b Val:616"));
-            Assert.False(CALCDevice.IsResponseToMessage("0d:2240:a:?", "Index:2240 Sub:00a Val:616"));
+            Assert.True(CALCDevice.IsResponseToMessage("0d:2240:a:?", "Index:2240 Sub:00a Val:616"));
+            Assert.True(CALCDevice.IsResponseToMessage("0d:3000:0:?", "Index:3000 Sub:000 Val:42"));
             Assert.False(CALCDevice.IsResponseToMessage("0d:2240:a:?", "Index:2230 Sub:a Val:616"));
-            Assert.True(CALCDevice.IsResponseToMessage("0d:2200:A:1200", "Index:2200 Sub:A Set"));
+            Assert.True(CALCDevice.IsResponseToMessage("0d:2200:A:1200", "Index:2200 Sub:00a Set"));
             Assert.False(CALCDevice.IsResponseToMessage("0d:2200:A:1200", "Index:2200 Sub:B Set"));
             Assert.False(CALCDevice.IsResponseToMessage("0d:2200:A:1200", "$RAW,1,2"));
         }
