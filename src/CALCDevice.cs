@@ -1778,7 +1778,8 @@ namespace CALCAPI{
             while (!worker.CancellationPending && this.IsOpen)
             {
                 // The 200 ms read timeout sets the length of each read pass, and so how often the
-                // queue and retry timers are checked.
+                // queue and retry timers are checked: a pass ends after 200 ms of quiet, or after
+                // 200 ms of lines.
                 ReadTimeout = 200;
                 // The queue sends one command at a time: nothing more is written while a sent
                 // command awaits its answer, while the unit is rebooting after a RESET line, or
@@ -1828,7 +1829,8 @@ namespace CALCAPI{
                 try
                 {
                     //read from the serial port into the line and queue
-                    while (true)
+                    DateTime readPassEnd = DateTime.Now.AddMilliseconds(ReadTimeout);
+                    while (DateTime.Now < readPassEnd)
                     {
                         if (!this.IsOpen)
                         {

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using CALCAPI;
 using log4net;
@@ -182,6 +184,59 @@ namespace CALCAPI.Tests
             Assert.True(mFixture.WaitForEvent(ProcessedMessageType.Type_ExitProgramMode, 30));
             mFixture.WaitForActiveMode();
             Assert.DoesNotContain(mFixture.Events(), e => e.MessageType == ProcessedMessageType.Type_BucketDepth);
+        }
+
+        [DllImport("libc")]
+        private static extern int posix_openpt(int flags);
+        [DllImport("libc")]
+        private static extern int grantpt(int fd);
+        [DllImport("libc")]
+        private static extern int unlockpt(int fd);
+        [DllImport("libc")]
+        private static extern IntPtr ptsname(int fd);
+        [DllImport("libc")]
+        private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
+        [DllImport("libc")]
+        private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
+        [DllImport("libc")]
+        private static extern int close(int fd);
+
+        [Fact]
+        public void CommandQueue_WritesWhileLinesComeFasterThanTheReadTimeout()
+        {
+            // The stand-in sends its live lines once a second. Here a pseudo-terminal of the test's
+            // own sends one every 50 ms, more often than the 200 ms read timeout.
+            int master = posix_openpt(2 | 0x100); // O_RDWR | O_NOCTTY
+            Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+            CALCDevice device = new CALCDevice(Marshal.PtrToStringAnsi(ptsname(master)));
+            string written = "";
+            Thread reader = new Thread(() =>
+            {
+                byte[] buffer = new byte[256];
+                int count;
+                while ((count = (int)read(master, buffer, (IntPtr)buffer.Length)) > 0)
+                    Volatile.Write(ref written, written + Encoding.ASCII.GetString(buffer, 0, count));
+            }) { IsBackground = true };
+            try
+            {
+                device.Open();
+                Assert.True(device.IsOpen);
+                reader.Start();
+                device.RequestHoldingLineZeroPointSet();
+                byte[] line = Encoding.ASCII.GetBytes("$RAW,1.25,-0.5,42.5,0.75,0.25,1013,120,18.5\r\n");
+                DateTime deadline = DateTime.Now.AddSeconds(5);
+                while (!Volatile.Read(ref written).Contains("ZERO1\n") && DateTime.Now < deadline)
+                {
+                    write(master, line, (IntPtr)line.Length);
+                    Thread.Sleep(50);
+                }
+                Assert.Contains("ZERO1\n", Volatile.Read(ref written));
+            }
+            finally
+            {
+                device.Close();
+                close(master);
+            }
         }
 
         [Fact]
