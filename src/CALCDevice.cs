@@ -1642,7 +1642,9 @@ namespace CALCAPI{
                         // during that time stay in DataQueue and are parsed afterwards.
                         Thread.Sleep(10 * 1000);
                     }
-                    else if (consecutiveNoResponses > 0)
+                    // The receive worker may raise the count after the check above, so this
+                    // branch, recovery in setup mode, checks the mode as well.
+                    else if (consecutiveNoResponses > 0 && inSetupMode)
                     {
                         paused = true;
                         string temp;
