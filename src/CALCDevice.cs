@@ -95,9 +95,8 @@ namespace CALCAPI{
                     try
                     {
                         // The port is opened in the ProgressChanged handler, so ConnectToPort runs
-                        // on the thread that started the search. The handler reads the shared
-                        // currentPortIndex, so by the time it runs the loop may have moved past
-                        // the port it reported.
+                        // on the thread that started the search. The index travels with the
+                        // report, so the handler opens the port that was reported.
                         findDeviceWorker.ReportProgress(currentPortIndex);
                     }
                     catch { }
@@ -126,7 +125,7 @@ namespace CALCAPI{
 
             findDeviceWorker.ProgressChanged += delegate (object e, ProgressChangedEventArgs s)
             {
-                ConnectToPort(availablePorts[currentPortIndex]);
+                ConnectToPort(availablePorts[s.ProgressPercentage]);
             };
 
             findDeviceWorker.RunWorkerCompleted += delegate (object e, RunWorkerCompletedEventArgs s)
@@ -880,11 +879,16 @@ namespace CALCAPI{
 
             // The timer lets the unit spend 4 s pairing the sensor before the exit. It is kept in
             // timersToRemove under its own index so it is not collected before it fires, and the
-            // callback clears that entry.
+            // callback disposes it and removes that entry.
             var timer = new Timer(delegate (object s)
             {
                 SensorTimerState state = (SensorTimerState)s;
-                timersToRemove[state.timerIndex] = null;
+                Timer fired;
+                lock (timersToRemove)
+                {
+                    if (timersToRemove.Remove(state.timerIndex, out fired))
+                        fired.Dispose();
+                }
                 // Passing "F" sends it as the last field of the 0x:2240:11 command that
                 // RequestAllData issues before RESET.
                 ExitDeviceSetupMode("F"); //full so that it doesn't mess with sensor value of GUI
@@ -893,7 +897,10 @@ namespace CALCAPI{
                4000,
                Timeout.Infinite
            );
-            timersToRemove[timerIndex++] = timer;
+            lock (timersToRemove)
+            {
+                timersToRemove[timerIndex++] = timer;
+            }
         }
 
         /// <summary>
