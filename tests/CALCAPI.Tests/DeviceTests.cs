@@ -224,13 +224,11 @@ namespace CALCAPI.Tests
                 reader.Start();
                 device.RequestHoldingLineZeroPointSet();
                 byte[] line = Encoding.ASCII.GetBytes("$RAW,1.25,-0.5,42.5,0.75,0.25,1013,120,18.5\r\n");
-                DateTime deadline = DateTime.Now.AddSeconds(5);
-                while (!Volatile.Read(ref written).Contains("ZERO1\n") && DateTime.Now < deadline)
+                Assert.True(DeviceFixture.WaitUntil(() =>
                 {
                     write(master, line, (IntPtr)line.Length);
-                    Thread.Sleep(50);
-                }
-                Assert.Contains("ZERO1\n", Volatile.Read(ref written));
+                    return Volatile.Read(ref written).Contains("ZERO1\n");
+                }, 5));
             }
             finally
             {
