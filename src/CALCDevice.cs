@@ -14,7 +14,7 @@ namespace CALCAPI{
 
         private int timerIndex = 0;
         private Dictionary<int, Timer> timersToRemove = new Dictionary<int, Timer>();
-        private BackgroundWorker mDataLineReceiverWorker;
+        private BackgroundWorker mDataParserWorker;
         private BackgroundWorker mDataReceiverWorker;
         public ConcurrentQueue<string> DataQueue { get; private set; }
         public ConcurrentQueue<string> SendDataQueue { get; private set; }
@@ -153,14 +153,14 @@ namespace CALCAPI{
         /// </summary>
         private void DisconnectPort()
         {
-            if (mDataLineReceiverWorker != null)
+            if (mDataParserWorker != null)
             {
                 try
                 {
-                    mDataLineReceiverWorker.CancelAsync();
+                    mDataParserWorker.CancelAsync();
                 }
                 catch { }
-                mDataLineReceiverWorker = null;
+                mDataParserWorker = null;
             }
 
             if (IsOpen)
@@ -175,19 +175,19 @@ namespace CALCAPI{
         /// <param name="port"></param>
         private void ConnectToPort(string port)
         {
-            // The line reader on the previous port is cancelled and the port closed first, so only
-            // one parse worker reads the queues at a time.
+            // The parse worker of the previous port is cancelled and the port closed first, so
+            // only one parse worker reads the queues at a time.
             DisconnectPort();
             PortName = port;
             Open();
         
-            mDataLineReceiverWorker = new BackgroundWorker();
-            mDataLineReceiverWorker.WorkerReportsProgress = true;
-            mDataLineReceiverWorker.WorkerSupportsCancellation = true;
-            mDataLineReceiverWorker.DoWork += new DoWorkEventHandler(bw_DoWork);
-            mDataLineReceiverWorker.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
-            mDataLineReceiverWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
-            mDataLineReceiverWorker.RunWorkerAsync();
+            mDataParserWorker = new BackgroundWorker();
+            mDataParserWorker.WorkerReportsProgress = true;
+            mDataParserWorker.WorkerSupportsCancellation = true;
+            mDataParserWorker.DoWork += new DoWorkEventHandler(bw_DoWork);
+            mDataParserWorker.ProgressChanged += new ProgressChangedEventHandler(bw_ProgressChanged);
+            mDataParserWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bw_RunWorkerCompleted);
+            mDataParserWorker.RunWorkerAsync();
         }
 
         /// <summary>
