@@ -79,7 +79,7 @@ namespace CALCAPI{
             BackgroundWorker findDeviceWorker = new BackgroundWorker();
             findDeviceWorker.WorkerReportsProgress = true;
 
-            findDeviceWorker.DoWork += delegate (object e, DoWorkEventArgs s)
+            findDeviceWorker.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 if (availablePorts.Length == 0)
                 {
@@ -123,12 +123,12 @@ namespace CALCAPI{
                 }
             };
 
-            findDeviceWorker.ProgressChanged += delegate (object e, ProgressChangedEventArgs s)
+            findDeviceWorker.ProgressChanged += delegate (object sender, ProgressChangedEventArgs e)
             {
-                ConnectToPort(availablePorts[s.ProgressPercentage]);
+                ConnectToPort(availablePorts[e.ProgressPercentage]);
             };
 
-            findDeviceWorker.RunWorkerCompleted += delegate (object e, RunWorkerCompletedEventArgs s)
+            findDeviceWorker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
             {
                 // With no ports at all, the loop never runs, and the only effect of the 500 ms
                 // sleep is to delay this report.
@@ -244,7 +244,7 @@ namespace CALCAPI{
             // commands, so SETUP always comes first in the queue.
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 // Indexes are sent in lowercase hex without padding, so 10 goes out as "a" and 17
                 // as "11". The Index reply echoes them in three-digit form, for example 00a.
@@ -267,7 +267,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2240:1:" + settings.BoomArmLength);
                 SendATCommand("0d:2240:2:" + settings.PressureDepthX);
@@ -298,7 +298,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x5; i++)
                 {
@@ -317,7 +317,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2230:1:" + settings.Mode);
                 SendATCommand("0d:2230:2:" + settings.Alarm1LengthPerTick);
@@ -337,7 +337,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x3; i++)
                 {
@@ -356,7 +356,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2100:1:" + settings.Pulses_Per_Rev);
                 SendATCommand("0d:2100:2:" + settings.Mode);
@@ -374,7 +374,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x3; i++)
                 {
@@ -393,7 +393,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2101:1:" + settings.Pulses_Per_Rev);
                 SendATCommand("0d:2101:2:" + settings.Mode);
@@ -411,7 +411,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x5; i++)
                 {
@@ -430,7 +430,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2110:1:" + settings.Pressure_Gain);
                 SendATCommand("0d:2110:2:" + settings.Pressure_Offset);
@@ -450,7 +450,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x4; i++)
                 {
@@ -469,7 +469,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2120:1:" + settings.NodeID);
                 SendATCommand("0d:2120:2:" + settings.Gain);
@@ -488,7 +488,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x5; i++)
                 {
@@ -509,7 +509,7 @@ namespace CALCAPI{
 
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2130:1:" + settings.NodeID);
                 SendATCommand("0d:2130:2:" + settings.Gain);
@@ -529,7 +529,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x5; i++)
                 {
@@ -548,7 +548,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2140:1:" + settings.NodeID);
                 SendATCommand("0d:2140:2:" + settings.Gain);
@@ -568,7 +568,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x5; i++)
                 {
@@ -587,7 +587,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2150:1:" + settings.NodeID);
                 SendATCommand("0d:2150:2:" + settings.Gain);
@@ -607,7 +607,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0xB; i++)
                 {
@@ -626,7 +626,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2200:1:" + settings.Gain);
                 SendATCommand("0d:2200:2:" + settings.Offset);
@@ -654,7 +654,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0xB; i++)
                 {
@@ -673,7 +673,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2210:1:" + settings.Gain);
                 SendATCommand("0d:2210:2:" + settings.Offset);
@@ -699,7 +699,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x2; i++)
                 {
@@ -718,7 +718,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2220:1:" + settings.BucketOpenLength);
                 SendATCommand("0d:2220:2:" + settings.Reserved);
@@ -735,7 +735,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 for (ushort i = 0x1; i <= 0x5; i++)
                 {
@@ -754,7 +754,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:2000:1:" + settings.Baud);
                 SendATCommand("0d:2000:2:" + settings.DataBits);
@@ -775,7 +775,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:3000:0:?");
                 SendATCommand("0d:3001:0:?");
@@ -792,7 +792,7 @@ namespace CALCAPI{
         {
             EnterDeviceSetupMode();
             BackgroundWorker bw = new BackgroundWorker();
-            bw.DoWork += delegate (object ea, DoWorkEventArgs ei)
+            bw.DoWork += delegate (object sender, DoWorkEventArgs e)
             {
                 SendATCommand("0d:3000:0:" + settings.NodeNumber);
                 SendATCommand("0d:3001:0:" + settings.BaudRate);
