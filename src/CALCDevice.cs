@@ -1602,10 +1602,10 @@ namespace CALCAPI{
             {
                 try
                 {
-                    // Type_Init is the zero value of ProcessedMessageType. Any other value means a
-                    // message type is being tracked, so once a full second passes with no lines,
-                    // that type is reported again with an empty string.
-                    if (lastMessageType != 0)
+                    // Type_Init means no message type is tracked. Any other value means a message
+                    // type is being tracked, so once a full second passes with no lines, that type
+                    // is reported again with an empty string.
+                    if (lastMessageType != ProcessedMessageType.Type_Init)
                     {
                         if (DateTime.Now > dataReceived.AddMilliseconds(1000))
                         {
@@ -1690,7 +1690,7 @@ namespace CALCAPI{
                             // A change of message type resets the tracking to Type_Init. Only an
                             // unbroken run of one known type keeps being tracked for the timeout
                             // report.
-                            if (lastMessageType != 0 && lastMessageType != processedData.MessageType)
+                            if (lastMessageType != ProcessedMessageType.Type_Init && lastMessageType != processedData.MessageType)
                                 lastMessageType = ProcessedMessageType.Type_Init;
                             else if (processedData.MessageType != ProcessedMessageType.Type_Unknown)
                                 lastMessageType = processedData.MessageType;
