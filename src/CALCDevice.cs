@@ -1174,7 +1174,7 @@ namespace CALCAPI{
                 {
                     // A status field of 0 means the bucket is open, and any other byte means
                     // closed. A missing or unparsable field counts as open.
-                    Dat1Data.IsOpen = Convert.ToByte(singleDatSplits[2]) == 0 ? true : false;
+                    Dat1Data.IsOpen = Convert.ToByte(singleDatSplits[2]) == 0;
 
                 }
                 catch
@@ -1963,7 +1963,7 @@ namespace CALCAPI{
                 
             // Setting Cancel reports the cancellation to RunWorkerCompleted. A loop that ended
             // because the port was closed finishes normally.
-            if (worker.CancellationPending == true)
+            if (worker.CancellationPending)
             {
                 e.Cancel = true;
             }
