@@ -25,7 +25,6 @@ namespace CALCAPI{
         public bool paused = false;
         private bool requestedToChangeMode = false;
         public bool inSetupMode = false;
-        private bool disposed = false;
 
         public event DataProcessedEventHandler DataProcessed;
         public event ConnectionStatusChangedEventHandler ConnectionStatusChanged;
