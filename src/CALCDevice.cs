@@ -73,7 +73,6 @@ namespace CALCAPI{
         public void FindAndConnectToDevice()
         {
             string[] availablePorts = SerialPort.GetPortNames();
-            int currentPortIndex = 0;
 
             BackgroundWorker findDeviceWorker = new BackgroundWorker();
             findDeviceWorker.WorkerReportsProgress = true;
@@ -86,7 +85,7 @@ namespace CALCAPI{
                 }
 
                 // Every port GetPortNames returns is tried, starting with the first.
-                for (currentPortIndex = 0;
+                for (int currentPortIndex = 0;
                      currentPortIndex < availablePorts.Length;
                      currentPortIndex++)
                 {
